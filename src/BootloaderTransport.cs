@@ -350,5 +350,13 @@ namespace SyneZo.Bootloader
 
             return true;
         }
+
+        /// <summary>
+        /// 前 <paramref name="length"/> 个字节转为两位大写十六进制，以 <paramref name="separator"/> 连接，如 "01 0A FF"。
+        /// </summary>
+        private static string ByteArrayToHexString(ReadOnlySpan<byte> data, int length, string separator)
+        {
+            return string.Join(separator, data[..length].ToArray().Select(b => b.ToString("X2")));
+        }
     }
 }
