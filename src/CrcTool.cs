@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Security.Cryptography;
 
 namespace SyneZo.Bootloader
@@ -48,7 +49,7 @@ namespace SyneZo.Bootloader
         };
 
         // 查表缓存，每个CRC标准使用256项的查表
-        private static readonly Dictionary<CrcStandard, ulong[]> LookupTables = new();
+        private static readonly ConcurrentDictionary<CrcStandard, ulong[]> LookupTables = new();
 
         /// <summary>
         /// 位反转（用于反射输入或输出）

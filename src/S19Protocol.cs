@@ -104,6 +104,8 @@ namespace SyneZo.Bootloader
 
                 // 写入当前 Record 数据（高速模式下仅首帧等待响应）
                 bool isFirstWriteInRecord = true;
+                // Each payload of this record gets one reply, counted from here.
+                int recordFrameCount = transport.ReceivedFrameCount + record.DataCan.Count;
                 foreach (var can in record.DataCan)
                 {
                     CheckCts(cts);
@@ -135,6 +137,15 @@ namespace SyneZo.Bootloader
                 // because a waiter is registered.
                 if(config.IsHighSpeed)
                 {
+                    // Where the count is checked, wait until every payload reply of this record is
+                    // counted, so that none arrives after absorb mode ends or reaches the end wait.
+                    // A lost reply ends the wait by timeout and then fails the loss check.
+                    long deadline = Environment.TickCount64 + TIMEOUT_WRITE_DATA;
+                    while (!config.IsBatchWrite && transport.ReceivedFrameCount < recordFrameCount && Environment.TickCount64 < deadline)
+                    {
+                        await Task.Delay(1, cts);
+                    }
+
                     // 清空缓冲区，防止 WRITE_DATA_END 的响应等待被前一行数据触发
                     transport.ClearBuffer();
                 }

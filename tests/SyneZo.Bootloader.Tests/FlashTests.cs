@@ -117,11 +117,15 @@ public class FlashTests
     }
 
     [Theory]
-    [InlineData(false, false)]
-    [InlineData(true, false)]
-    [InlineData(true, true)]
-    public async Task S19_SendsEveryRecordButS0AndBlankLines(bool isHighSpeed, bool isBatchWrite)
+    [InlineData(false, false, 0)]
+    [InlineData(true, false, 0)]
+    [InlineData(true, true, 0)]
+    [InlineData(true, false, 20)]
+    public async Task S19_SendsEveryRecordButS0AndBlankLines(bool isHighSpeed, bool isBatchWrite, int replyDelayMs)
     {
+        // With late replies, a slow progress handler must not let any of them go uncounted.
+        _channel.ReplyDelayMs = replyDelayMs;
+        _engine.ProgressEvent = (_, _) => Thread.Sleep(replyDelayMs * 3);
         var path = TempFile([]);
         File.WriteAllLines(path, S19Lines);
         var config = new S19BootloaderConfig { FilePath = path, IsHighSpeed = isHighSpeed, IsBatchWrite = isBatchWrite };
