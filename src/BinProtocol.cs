@@ -55,8 +55,8 @@ public class BinProtocol : BootloaderProtocolBase<BinBootloaderConfig>
         CheckCts(cts);
         log($"开始扫描节点是否存在", LogLevel.Info);
         var nodeScanMsg = CanFrame.Create(CreateSendId(config.Node, 3), [0x00], isCanFd: true);
-        var (isNodeExist, nodeScanResponded) = await transport.SendAndWaitAsync(nodeScanMsg, IsNodeScanResponse, TIMEOUT_NODE_SCAN, cts, f => LogFirmwareInfo(f, log, LogLevel.Debug));
-        if (!isNodeExist) { throw new Exception($"节点扫描命令发送异常"); }
+        var (nodeScanSuccess, nodeScanResponded) = await transport.SendAndWaitAsync(nodeScanMsg, IsNodeScanResponse, TIMEOUT_NODE_SCAN, cts, f => LogFirmwareInfo(f, log, LogLevel.Debug));
+        if (!nodeScanSuccess) { throw new Exception($"节点扫描命令发送异常"); }
         if (!nodeScanResponded) { throw new Exception($"未发现节点: {config.Node}"); }
         log($"节点扫描完成，节点\"{config.Node}\"存在", LogLevel.Info);
 
@@ -325,8 +325,8 @@ public class BinProtocol : BootloaderProtocolBase<BinBootloaderConfig>
         if (!config.IsSkipCheckRun) {
             // Any frame matches this check, and a true result is treated as the software still
             // running, so the stop counts as failed.
-            var hasNoResponse = await transport.WaitResponseAsync(frame => true, SWITCH_RUN_MODE_DELAY_MS, cts);
-            if (hasNoResponse) {
+            var hasResponse = await transport.WaitResponseAsync(frame => true, SWITCH_RUN_MODE_DELAY_MS, cts);
+            if (hasResponse) {
                 throw new Exception($"软件运行停止失败");
             }
         }
