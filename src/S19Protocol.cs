@@ -77,9 +77,9 @@ namespace SyneZo.Bootloader
 
             #region 切换为写入模式
             Log("开始切换写入模式");
-            CanFrame writeModeframe = CanFrame.Create(COMMAND_ID, [OPCODE_SWITCH_WRITE_MODE], true);
-            var (sendSucceeded, waitSucceeded) = await transport.SendAndWaitAsync(writeModeframe, IsC3Response, TIMEOUT_SWITCH_MODE, cts);
-            if (!sendSucceeded || !waitSucceeded)
+            CanFrame writeModeFrame = CanFrame.Create(COMMAND_ID, [OPCODE_SWITCH_WRITE_MODE], true);
+            var (writeModeSendSucceeded, writeModeWaitSucceeded) = await transport.SendAndWaitAsync(writeModeFrame, IsC3Response, TIMEOUT_SWITCH_MODE, cts);
+            if (!writeModeSendSucceeded || !writeModeWaitSucceeded)
             {
                 throw new Exception("切换写入模式失败");
             }
@@ -106,18 +106,18 @@ namespace SyneZo.Bootloader
                 bool isFirstWriteInRecord = true;
                 // Each payload of this record gets one reply, counted from here.
                 int recordFrameCount = transport.ReceivedFrameCount + record.DataCan.Count;
-                foreach (var can in record.DataCan)
+                foreach (var payload in record.DataCan)
                 {
                     CheckCts(cts);
 
-                    CanFrame writeframe = CanFrame.Create(COMMAND_ID, can, true);
+                    CanFrame writeFrame = CanFrame.Create(COMMAND_ID, payload, true);
 
                     // In high-speed mode only the first payload of a record waits for C3. Replies
                     // to the later payloads are still counted through absorb mode.
                     if (isFirstWriteInRecord || !config.IsHighSpeed)
                     {
-                        var (sendSucceeded2, waitSucceeded2) = await transport.SendAndWaitAsync(writeframe, IsC3Response, TIMEOUT_WRITE_DATA, cts);
-                        if (!sendSucceeded2 || !waitSucceeded2)
+                        var (writeSendSucceeded, writeWaitSucceeded) = await transport.SendAndWaitAsync(writeFrame, IsC3Response, TIMEOUT_WRITE_DATA, cts);
+                        if (!writeSendSucceeded || !writeWaitSucceeded)
                         {
                             throw new Exception("数据写入失败");
                         }
@@ -126,7 +126,7 @@ namespace SyneZo.Bootloader
                     }
                     else
                     {
-                        if (!await transport.SendAsync(writeframe))
+                        if (!await transport.SendAsync(writeFrame))
                         {
                             throw new Exception("数据写入命令发送失败");
                         }
@@ -155,9 +155,9 @@ namespace SyneZo.Bootloader
                 bool gotC2 = false, gotC3 = false;
                 // gotC2 and gotC3 are new for each record and only the predicate sets them, so C2
                 // and C3 may arrive in either order or more than once.
-                CanFrame endframe = CanFrame.Create(COMMAND_ID, [OPCODE_WRITE_DATA_END], true);
+                CanFrame endFrame = CanFrame.Create(COMMAND_ID, [OPCODE_WRITE_DATA_END], true);
                 int writeDataEndTimeout = config.IsHighSpeed ? TIMEOUT_WRITE_DATA : TIMEOUT_WRITE_DATA_END;
-                var (sendSucceeded3, waitSucceeded3) = await transport.SendAndWaitAsync(endframe, frame =>
+                var (endSendSucceeded, endWaitSucceeded) = await transport.SendAndWaitAsync(endFrame, frame =>
                 {
                     if (IsResponseId(frame))
                     {
@@ -170,7 +170,7 @@ namespace SyneZo.Bootloader
                     }
                     return false;
                 }, writeDataEndTimeout, cts);
-                if (!sendSucceeded3 || !waitSucceeded3)
+                if (!endSendSucceeded || !endWaitSucceeded)
                 {
                     throw new Exception("数据写入结束失败");
                 }
@@ -188,10 +188,10 @@ namespace SyneZo.Bootloader
 
             #region 切换为运行模式
             Log("正在切换运行模式");
-            CanFrame runModeframe = CanFrame.Create(COMMAND_ID, [OPCODE_END_BOOTLOADER], true);
+            CanFrame runModeFrame = CanFrame.Create(COMMAND_ID, [OPCODE_END_BOOTLOADER], true);
             // Run mode is confirmed by C1, the last frame in the expected total.
-            var (sendSucceeded4, waitSucceeded4) = await transport.SendAndWaitAsync(runModeframe, IsC1Response, TIMEOUT_END_BOOTLOADER, cts);
-            if (!sendSucceeded4 || !waitSucceeded4)
+            var (runModeSendSucceeded, runModeWaitSucceeded) = await transport.SendAndWaitAsync(runModeFrame, IsC1Response, TIMEOUT_END_BOOTLOADER, cts);
+            if (!runModeSendSucceeded || !runModeWaitSucceeded)
             {
                 throw new Exception("切换运行模式失败");
             }
