@@ -162,7 +162,7 @@ public class BinProtocol : BootloaderProtocolBase<BinBootloaderConfig>
         // little-endian hosts. Block 1 of 258 bytes gives 00 00 01 00 00 00 01 02.
         var dataWriteStartMsg = CanFrame.Create(
             CreateSendId(node, 1),
-            [(byte)0x00, (byte)((blockIndex >> 8) & 0xFF), (byte)(blockIndex & 0xFF), (byte)0x00, .. BitConverter.GetBytes(totalLength).Reverse()],
+            [0x00, (byte)((blockIndex >> 8) & 0xFF), (byte)(blockIndex & 0xFF), 0x00, .. BitConverter.GetBytes(totalLength).Reverse()],
             true);
 
         var (dataWriteStartSuccess, dataWriteStartResponded) = await transport.SendAndWaitAsync(dataWriteStartMsg, IsWriteStartResponse, TIMEOUT_DATA_WRITE_START, cts);
